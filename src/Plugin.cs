@@ -6,6 +6,8 @@ using System.Text;
 using MelonLoader;
 using MelonLoader.Utils;
 
+[assembly: MelonInfo(typeof(ScheduleI_PTBR.Plugin), ScheduleI_PTBR.Plugin.Id, "1.0.0", "ScheduleI_PTBR")]
+
 namespace ScheduleI_PTBR
 {
     public class Plugin : MelonPlugin

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using Il2CppTMPro;
 using MelonLoader;
 using MelonLoader.Utils;
 
@@ -12,6 +13,9 @@ var info = Assembly.Load("ScheduleI_PTBR").GetCustomAttribute<MelonInfoAttribute
 var plugin = (MelonPlugin)Activator.CreateInstance(info.SystemType);
 plugin.OnPreInitialization();
 plugin.OnApplicationStarted();
+
+// The scene: one TMP_Text a label.
+foreach (var label in args[1..]) new TMP_Text { text = label };
 
 var clock = Stopwatch.StartNew();
 while (clock.Elapsed < TimeSpan.FromSeconds(20))

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using MelonLoader;
 using MelonLoader.Utils;
 using Xunit;
@@ -35,6 +36,15 @@ namespace ScheduleI_PTBR.Tests
             var info = typeof(Plugin).Assembly.GetCustomAttribute<MelonInfoAttribute>();
             Plugin = (MelonPlugin)Activator.CreateInstance(info.SystemType);
             return Run(Plugin.OnPreInitialization);
+        }
+
+        // A whole session: start, frames for the given time, quit; returns what it logged.
+        public string Session(int seconds = 1)
+        {
+            string log = Start() + Run(Plugin.OnApplicationStarted);
+            var end = DateTime.UtcNow.AddSeconds(seconds + 0.2);
+            while (DateTime.UtcNow < end) { log += Run(Plugin.OnUpdate); Thread.Sleep(1000 / 60); }
+            return log + Run(Plugin.OnApplicationQuit);
         }
 
         public static string Run(Action hook)

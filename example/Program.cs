@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using Il2CppScheduleOne.Shop;
+using Il2CppSystem.Collections.Generic;
 using Il2CppTMPro;
 using MelonLoader;
 using MelonLoader.Utils;
@@ -14,8 +16,13 @@ var plugin = (MelonPlugin)Activator.CreateInstance(info.SystemType);
 plugin.OnPreInitialization();
 plugin.OnApplicationStarted();
 
-// The scene: one TMP_Text a label.
+// The scene: one TMP_Text a label, and the game's objects.
 foreach (var label in args[1..]) new TMP_Text { text = label };
+var tags = new List<string>();
+tags.Add("Packaging");
+new ItemDefinition { Name = "Baggie", Description = "A small plastic bag.", Tags = tags };
+new Vendor { Title = "Gas Mart", Greeting = new DialogueLine { Text = "Welcome in!" } };
+MelonEvents.OnSceneWasInitialized.Invoke(0, "Main");
 
 var clock = Stopwatch.StartNew();
 while (clock.Elapsed < TimeSpan.FromSeconds(20))

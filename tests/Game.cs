@@ -38,10 +38,10 @@ namespace ScheduleI_PTBR.Tests
             return Run(Plugin.OnPreInitialization);
         }
 
-        // A whole session: start, frames for the given time, quit; returns what it logged.
-        public string Session(int seconds = 1)
+        // A whole session: start, the scene, frames for the given time, quit; returns what it logged.
+        public string Session(int seconds = 1, Action scene = null)
         {
-            string log = Start() + Run(Plugin.OnApplicationStarted);
+            string log = Start() + Run(Plugin.OnApplicationStarted) + Run(scene ?? (() => { }));
             var end = DateTime.UtcNow.AddSeconds(seconds + 0.2);
             while (DateTime.UtcNow < end) { log += Run(Plugin.OnUpdate); Thread.Sleep(1000 / 60); }
             return log + Run(Plugin.OnApplicationQuit);

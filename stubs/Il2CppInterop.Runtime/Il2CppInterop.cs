@@ -109,3 +109,21 @@ namespace Il2CppSystem
         internal System.Type Class { get; }
     }
 }
+
+namespace Il2CppSystem.Collections.Generic
+{
+    public class List<T> : Il2CppObjectBase
+    {
+        public List() { SetNative("_items", new System.Collections.Generic.List<object>()); }
+
+        public List(IntPtr pointer) : base(pointer) { }
+
+        System.Collections.Generic.List<object> Items => GetNative<System.Collections.Generic.List<object>>("_items");
+
+        public int Count => Items.Count;
+
+        public T this[int index] => Wrap<T>(Items[index]);
+
+        public void Add(T item) => Items.Add(Unwrap(item));
+    }
+}

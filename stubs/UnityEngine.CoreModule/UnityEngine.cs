@@ -17,6 +17,18 @@ namespace UnityEngine
             => IL2CPP.ObjectsOf(type).Select(p => new Object(p)).ToArray();
     }
 
+    public class ScriptableObject : Object
+    {
+        public ScriptableObject() { }
+        public ScriptableObject(IntPtr pointer) : base(pointer) { }
+    }
+
+    public static class Resources
+    {
+        // The live objects of that class or a subclass.
+        public static Object[] FindObjectsOfTypeAll(Il2CppSystem.Type type) => Object.FindObjectsOfType(type);
+    }
+
     public class MonoBehaviour : Object
     {
         public MonoBehaviour() { }

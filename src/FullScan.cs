@@ -314,18 +314,17 @@ namespace ScheduleI_PTBR
 
         private static Type FindType(string fullName)
         {
-            string managed = fullName;
             foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type t = null;
-                try { t = asm.GetType(managed, throwOnError: false); } catch { }
+                try { t = asm.GetType(fullName, throwOnError: false); } catch { }
                 if (t != null) return t;
             }
             foreach (string asmName in new[] { "UnityEngine.CoreModule", "Unity.TextMeshPro", "UnityEngine.UI", "Assembly-CSharp" })
             {
                 try
                 {
-                    Type t = Assembly.Load(asmName).GetType(managed, throwOnError: false);
+                    Type t = Assembly.Load(asmName).GetType(fullName, throwOnError: false);
                     if (t != null) return t;
                 }
                 catch { }

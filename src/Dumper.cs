@@ -103,7 +103,7 @@ namespace ScheduleI_PTBR
             // rest keep their declared defaults, so whichever "From" overload is found can be
             // called.
             object[] args = from.GetParameters().Select((p, i) =>
-                i == 0 ? (object)t : (p.ParameterType == typeof(bool) ? (object)false : p.DefaultValue)).ToArray();
+                i == 0 ? t : (p.ParameterType == typeof(bool) ? false : p.DefaultValue)).ToArray();
             return from.Invoke(null, args);
         }
 
